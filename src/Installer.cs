@@ -22,9 +22,9 @@ Installer() {
         // At 144 DPI the side is 610*144/96 = 915, and with a working area 1080 high the cap is
         // 1000, so side = 915; 1254 is an absolute ceiling.
         int side = Math.Min(1254, Math.Min((int)Math.Round(610 * dpi / 96), Math.Min(Screen.PrimaryScreen.WorkingArea.Height - 80, Screen.PrimaryScreen.WorkingArea.Width - 24)));
-        // Maps a design coordinate to pixels; with side 915, t(164) = round(164*1.5) = 246.
-        Func<int, int> t = v => (int)Math.Round(v * side / 610.0);
-        // Scaling is done by t already, so automatic scaling would apply it twice.
+        // Maps a design coordinate to pixels; with side 915, toPixels(164) = round(164*1.5) = 246.
+        Func<int, int> toPixels = v => (int)Math.Round(v * side / 610.0);
+        // Scaling is done by toPixels already, so automatic scaling would apply it twice.
         AutoScaleMode = AutoScaleMode.None;
         ClientSize = new Size(side, side);
         FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -38,7 +38,7 @@ Installer() {
         status.ForeColor = Color.WhiteSmoke;
         status.BackColor = Color.Transparent;
         status.TextAlign = ContentAlignment.MiddleCenter;
-        status.SetBounds(12, t(8), side - 24, t(30));
+        status.SetBounds(12, toPixels(8), side - 24, toPixels(30));
         Controls.Add(status);
 
         install.Text = "Install Foundation";
@@ -46,14 +46,14 @@ Installer() {
         install.ForeColor = Color.White;
         install.FlatStyle = FlatStyle.Flat;
         Label folderLabel = new Label() { Text = "VST3 install folder", BackColor = Color.Transparent, ForeColor = Color.WhiteSmoke, TextAlign = ContentAlignment.MiddleCenter };
-        folderLabel.SetBounds(0, t(44), side, t(22));
+        folderLabel.SetBounds(0, toPixels(44), side, toPixels(22));
         Controls.Add(folderLabel);
         folderPath.Text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Common", "VST3");
         folderPath.AccessibleName = folderLabel.Text;
-        folderPath.SetBounds(t(76), t(71), t(360), t(24));
+        folderPath.SetBounds(toPixels(76), toPixels(71), toPixels(360), toPixels(24));
         Controls.Add(folderPath);
         browse.Text = "Browse";
-        browse.SetBounds(t(442), t(69), t(90), t(27));
+        browse.SetBounds(toPixels(442), toPixels(69), toPixels(90), toPixels(27));
         Controls.Add(browse);
         browse.Click += (sender, e) => {
             using (FolderBrowserDialog dialog = new FolderBrowserDialog()) {
@@ -63,7 +63,7 @@ Installer() {
                 if (dialog.ShowDialog(this) == DialogResult.OK) folderPath.Text = dialog.SelectedPath;
             }
         };
-        install.SetBounds((side - t(164)) / 2, t(111), t(164), t(36));
+        install.SetBounds((side - toPixels(164)) / 2, toPixels(111), toPixels(164), toPixels(36));
         Controls.Add(install);
         install.Click += async (sender, e) => {
             // After a success the button reads "Done" and closes the form instead of installing
